@@ -1824,10 +1824,10 @@ internal sealed class MainForm : Form
 
     private void ShowLogs()
     {
-        // Reads the whole file at this fixed path under local application data; when the file is
-        // absent, a placeholder text is shown.
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RemotePrint", "logs", "server.log");
-        ShowScrollableTextDialog("RemotePrint Application Logs", File.Exists(path) ? File.ReadAllText(path) : "No log file has been created yet.");
+        // Reads the whole of the newest file AppLogger has written; when there is none yet, a
+        // placeholder text is shown.
+        var path = _logger.LatestLogFile;
+        ShowScrollableTextDialog("RemotePrint Application Logs", path is not null ? File.ReadAllText(path) : "No log file has been created yet.");
     }
 
     /// <summary>

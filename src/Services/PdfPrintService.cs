@@ -358,7 +358,7 @@ internal sealed class PdfPrintService
 
         SortedSet<int> values = new();
 
-        foreach (string token in customPages.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string token in customPages.Split(',').Select(part => part.Trim()).Where(part => part.Length > 0))
         {
             // Any token containing a dash is read as a range, so "-3" splits into an empty start,
             // fails to parse and throws.

@@ -62,7 +62,10 @@ internal sealed class RoundedButton : Button
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        e.Graphics.Clear(Parent?.BackColor ?? SystemColors.Control);
+        // The corners take the colour of the first opaque container; a transparent one would paint black.
+        var parent = Parent;
+        while (parent is not null && parent.BackColor.A < 255) parent = parent.Parent;
+        e.Graphics.Clear(parent?.BackColor ?? SystemColors.Control);
         var bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         var fill = Enabled ? BackColor : Color.FromArgb(226, 232, 240);
         var text = Enabled ? ForeColor : Color.FromArgb(148, 163, 184);

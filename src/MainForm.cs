@@ -94,7 +94,8 @@ internal sealed class MainForm : Form
     /// </summary>
     private bool _closing;
     /// <summary>
-    /// Set only by ExitApplication; without it, closing the window only hides it to the tray.
+    /// Set by ExitApplication and by a close the user did not start; without it, closing the window
+    /// only hides it to the tray.
     /// </summary>
     private bool _exitRequested;
     /// <summary>
@@ -146,6 +147,7 @@ internal sealed class MainForm : Form
         // that is running now.
         SetAutoStart(_settings.AutoStart);
         RefreshPrinterList();
+        FormClosing -= HandleFormClosing;
         FormClosing += HandleFormClosing;
         _logger.Info("RemotePrint Server 1.0.5 started.");
 
@@ -384,12 +386,12 @@ internal sealed class MainForm : Form
         subscribe.Click += (_, _) => OpenWebsite("https://remoteprint.example/user/subscription.html");
         header.Controls.Add(subscribe);
 
-        _connectButton.Text = "⏻ Disconnect";
+        _connectButton.Text = "🔑 Login";
         _connectButton.Size = new Size(128, 38);
         _connectButton.Anchor = AnchorStyles.None;
         _connectButton.Margin = new Padding(2, 0, 0, 0);
         _connectButton.CornerRadius = 10;
-        _connectButton.ApplyDangerStyle();
+        _connectButton.ApplyPrimaryStyle();
         // Chooses its action from _connected and the held credentials, not from its caption, using
         // the same three cases as the Account menu item.
         _connectButton.Click += async (_, _) =>
@@ -1598,12 +1600,14 @@ internal sealed class MainForm : Form
     /// <summary>
     /// MailAddress also accepts forms with a display name in front of an address in angle brackets;
     /// comparing its Address with the input rejects those, so only a bare address counts. A
-    /// FormatException from parsing means the input is not valid.
+    /// FormatException from parsing, or the ArgumentException an empty input gives, means the
+    /// input is not valid.
     /// </summary>
     private static bool IsValidEmail(string email)
     {
         try { return new System.Net.Mail.MailAddress(email).Address.Equals(email, StringComparison.OrdinalIgnoreCase); }
         catch (FormatException) { return false; }
+        catch (ArgumentException) { return false; }
     }
 
     /// <summary>
@@ -2330,7 +2334,8 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Closing happens in two passes. Without the exit flag, closing is cancelled and the window
+    /// Closing happens in two passes. A close that the user did not start, such as Windows ending
+    /// the session, sets the exit flag. Without the exit flag, closing is cancelled and the window
     /// hides with a 1.5-second tray balloon. With the flag, the first pass cancels the close,
     /// because an async void handler cannot hold it open. It then sets _closing, waits for the
     /// worker, releases the logger subscription, timers, API client and tray, shuts the PDF service
@@ -2338,6 +2343,7 @@ internal sealed class MainForm : Form
     /// </summary>
     private async void HandleFormClosing(object? sender, FormClosingEventArgs args)
     {
+        if (args.CloseReason != CloseReason.UserClosing) _exitRequested = true;
         if (!_exitRequested)
         {
             args.Cancel = true;

@@ -442,11 +442,11 @@ internal sealed class PdfPrintService
             }
 
             string mode = (job.DuplexMode ?? "LONG_EDGE").Trim().ToUpperInvariant();
-            // Only the short-edge spellings select Duplex.Vertical; a null or any other mode
-            // selects Duplex.Horizontal.
+            // Only the short-edge spellings select Duplex.Horizontal (short-edge binding); a null or
+            // any other mode selects Duplex.Vertical (long-edge binding).
             settings.Duplex = mode is "SHORT_EDGE" or "SHORT" or "SHORTEDGE"
-                ? Duplex.Vertical
-                : Duplex.Horizontal;
+                ? Duplex.Horizontal
+                : Duplex.Vertical;
         }
         else
         {
@@ -470,11 +470,12 @@ internal sealed class PdfPrintService
             _ => PaperKind.Custom
         };
 
-        // Returns the first printer paper whose kind matches or whose name equals the normalized
-        // text ignoring case, so an unlisted name can still match the printer's own paper name.
+        // Returns the first printer paper whose standard kind matches or whose name equals the
+        // normalized text ignoring case, so an unlisted name can still match the printer's own
+        // paper name.
         foreach (PaperSize paperSize in settings.PaperSizes)
         {
-            if (paperSize.Kind == desired || paperSize.PaperName.Equals(normalized, StringComparison.OrdinalIgnoreCase))
+            if ((desired != PaperKind.Custom && paperSize.Kind == desired) || paperSize.PaperName.Equals(normalized, StringComparison.OrdinalIgnoreCase))
             {
                 return paperSize;
             }
@@ -555,8 +556,8 @@ internal sealed class PdfPrintService
             {
                 Left = 0,
                 Right = renderedWidth,
-                Bottom = 0,
-                Top = renderedHeight
+                Bottom = renderedHeight,
+                Top = 0
             };
 
             fpdfview.FPDF_RenderPageBitmapWithMatrix(

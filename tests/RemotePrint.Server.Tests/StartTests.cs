@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using RemotePrint.Server.Infrastructure;
 using RemotePrint.Server.Models;
 using Xunit;
@@ -56,6 +58,29 @@ public class StartTests
         logger.Warning("printer went offline");
 
         Assert.Contains("printer went offline", File.ReadAllText(logger.LatestLogFile!));
+    }
+
+    [Fact]
+    public void ClosingTheWindowHidesItButASessionEndClosesIt()
+    {
+        using var form = new MainForm(new ServerSettings(), new SettingsStore(), new AppLogger(Path.Combine(Path.GetTempPath(), "remoteprint-test-logs")));
+        var handleClosing = typeof(MainForm).GetMethod("HandleFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        handleClosing.Invoke(form, new object?[] { form, new FormClosingEventArgs(CloseReason.UserClosing, false) });
+        Assert.False(form.IsDisposed);
+
+        handleClosing.Invoke(form, new object?[] { form, new FormClosingEventArgs(CloseReason.WindowsShutDown, false) });
+        Assert.True(form.IsDisposed);
+    }
+
+    [Theory]
+    [InlineData("", false)]
+    [InlineData("Office <a@example.test>", false)]
+    [InlineData("a@example.test", true)]
+    public void RegisterAndPasswordResetTakeOnlyABareEmailAddress(string email, bool valid)
+    {
+        var isValidEmail = typeof(MainForm).GetMethod("IsValidEmail", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(valid, isValidEmail.Invoke(null, new object[] { email }));
     }
 
     private static (int ExitCode, string Output) RunSelfTest(string pdfPath)

@@ -31,8 +31,8 @@ namespace RemotePrint.Server;
 internal sealed class MainForm : Form
 {
     /// <summary>
-    /// Version sent to the update check. The start-up log, footer, About text and up-to-date
-    /// message write the version as literal text, so they do not follow this constant.
+    /// Version sent to the update check and shown in the start-up log, footer, About text and
+    /// up-to-date message.
     /// </summary>
     private const string AppVersion = "1.0.5";
 
@@ -149,7 +149,7 @@ internal sealed class MainForm : Form
         RefreshPrinterList();
         FormClosing -= HandleFormClosing;
         FormClosing += HandleFormClosing;
-        _logger.Info("RemotePrint Server 1.0.5 started.");
+        _logger.Info($"RemotePrint Server {AppVersion} started.");
 
         // RefreshServerStatsAsync catches its own errors and returns false, so this async tick
         // does not throw into the message loop. While offline it returns at once.
@@ -535,7 +535,7 @@ internal sealed class MainForm : Form
         footerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
         footerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
 
-        _footerLeftLabel.Text = "ⓘ RemotePrint Server v1.0.5 • Modern Print Spooler";
+        _footerLeftLabel.Text = $"ⓘ RemotePrint Server v{AppVersion} • Modern Print Spooler";
         _footerLeftLabel.Dock = DockStyle.Fill;
         _footerLeftLabel.Font = new Font("Segoe UI", 8.5F);
         _footerLeftLabel.ForeColor = Color.FromArgb(71, 85, 105);
@@ -1910,7 +1910,7 @@ internal sealed class MainForm : Form
 
     private void ShowAbout()
     {
-        ShowSimpleDialog("About RemotePrint Server", "RemotePrint Server is a modern Windows print-spooler application developed by CalviNo.\n\nIt enables remote print job delivery to local Windows printers seamlessly.\n\nServer version 1.0.5");
+        ShowSimpleDialog("About RemotePrint Server", "RemotePrint Server is a modern Windows print-spooler application developed by CalviNo.\n\nIt enables remote print job delivery to local Windows printers seamlessly.\n\nServer version " + AppVersion);
     }
 
     private void OpenWebsite(string? url = null)
@@ -1933,7 +1933,7 @@ internal sealed class MainForm : Form
             var update = await _updateService.CheckAsync(AppVersion);
             if (update is null)
             {
-                if (!silent) MessageBox.Show(this, "RemotePrint 1.0.5 is up to date.", "Check for Updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                if (!silent) MessageBox.Show(this, $"RemotePrint {AppVersion} is up to date.", "Check for Updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             ShowUpdateDialog(update);

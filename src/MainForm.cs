@@ -779,8 +779,7 @@ internal sealed class MainForm : Form
             }
             else
             {
-                var textColor = Color.FromArgb(15, 23, 42);
-                TextRenderer.DrawText(e.Graphics, text, e.CellStyle.Font, textRect, textColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(e.Graphics, text, e.CellStyle.Font, textRect, Color.FromArgb(15, 23, 42), TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             }
             e.Handled = true;
         }
@@ -1518,14 +1517,14 @@ internal sealed class MainForm : Form
     /// </summary>
     private void ApplyDialogTheme(Control parent)
     {
-        if (parent is Form formEl)
+        if (parent is Form form)
         {
-            formEl.Icon = this.Icon ?? SystemIcons.Application;
-            formEl.BackColor = Color.FromArgb(248, 250, 252);
-            formEl.Font = new Font("Segoe UI", 9F);
-            formEl.FormBorderStyle = FormBorderStyle.FixedDialog;
-            formEl.MaximizeBox = false;
-            formEl.MinimizeBox = false;
+            form.Icon = Icon ?? SystemIcons.Application;
+            form.BackColor = Color.FromArgb(248, 250, 252);
+            form.Font = new Font("Segoe UI", 9F);
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false;
+            form.MinimizeBox = false;
         }
 
         foreach (Control child in parent.Controls)
@@ -1782,8 +1781,7 @@ internal sealed class MainForm : Form
     {
         if (_connected)
         {
-            var refreshed = await RefreshServerStatsAsync();
-            if (!refreshed)
+            if (!await RefreshServerStatsAsync())
             {
                 ShowSimpleDialog("Subscription Details", "Could not load subscription details from the server. Check your connection and try again.");
                 return;
@@ -1952,7 +1950,7 @@ internal sealed class MainForm : Form
     /// the caption into Retry, and any caption other than Install downloads again. Controls move
     /// down when release notes are shown.
     /// </summary>
-    private void ShowUpdateDialog(RemotePrint.Server.Services.UpdateInfo update)
+    private void ShowUpdateDialog(UpdateInfo update)
     {
         using var dialog = new Form { Text = "Software Update Available", Size = new Size(520, string.IsNullOrWhiteSpace(update.ReleaseNotes) ? 250 : 340), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
         var title = new Label { Text = "RemotePrint " + update.Version + " is available", Location = new Point(24, 20), Size = new Size(455, 30), Font = new Font("Segoe UI", 13F, FontStyle.Bold), ForeColor = Color.FromArgb(37, 99, 235) };

@@ -147,8 +147,6 @@ internal sealed class MainForm : Form
         // that is running now.
         SetAutoStart(_settings.AutoStart);
         RefreshPrinterList();
-        FormClosing -= HandleFormClosing;
-        FormClosing += HandleFormClosing;
         _logger.Info($"RemotePrint Server {AppVersion} started.");
 
         // RefreshServerStatsAsync catches its own errors and returns false, so this async tick
